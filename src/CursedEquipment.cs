@@ -387,7 +387,7 @@ internal static class Mirror
         int epilogue = instructions.FindIndex(op => op.Calls(identifier)) - 1;
         if (epilogue < 5 || instructions[epilogue - 5].opcode != OpCodes.Ldloc_2 ||
             instructions[epilogue - 1].opcode != OpCodes.Ret ||
-            instructions[epilogue - 3].opcode != OpCodes.Bgt_Un ||
+            instructions[epilogue - 3].opcode != OpCodes.Bgt_Un && instructions[epilogue - 3].opcode != OpCodes.Bgt_Un_S ||
             instructions.Count(op => op.Calls(identifier)) != 1) throw new InvalidOperationException("Unexpected health damage branch.");
 
         // Labels move to the inserted load so branches to this point also pass through Scale.
