@@ -164,11 +164,10 @@ public static class ImageConversion {
 
 public class Sprite : Object {
     public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
     public float pixelsPerUnit { get; private set; }
     public Vector4 border { get; private set; }
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100, Vector4 border = default) =>
-        new() { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit, border = border };
+        new() { texture = texture, pixelsPerUnit = pixelsPerUnit, border = border };
 }
 
 public class Material : Object { }

@@ -74,7 +74,7 @@ public static class GameDataManager {
     public static void Load() { }
 }
 
-public enum Rarity { COMMON, RARE }
+public enum Rarity { COMMON }
 public enum Races { NONE }
 public enum EffectKeywordType { NONE }
 public class Attack { public List<CombatEffect> combatEffects; }

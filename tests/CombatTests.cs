@@ -3,7 +3,6 @@ using CursedEquipment;
 using HarmonyLib;
 using SuperFantasyKingdom;
 using SuperFantasyKingdom.Projectile;
-using SuperFantasyKingdom.Status;
 using UnityEngine;
 using Xunit;
 using static Tests.Scene;

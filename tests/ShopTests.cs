@@ -25,13 +25,16 @@ public class ShopTests {
         return merchant;
     }
 
+    static (Sprite Default, Sprite Highlight) Sprites(UICardItem card) =>
+        (Traverse.Create(card).Field("spriteCardDefault").GetValue<Sprite>(), Traverse.Create(card).Field("spriteCardHighlight").GetValue<Sprite>());
+
     [Fact]
     public void CursedCardsWearTheFrameAndOrdinaryCardsGetTheirOwnLookBack() {
         var card = UICardItem.Create(null!);
         var surface = card.transform.Find("Card").GetComponent<Image>();
         var banner = surface.transform.Find("Banner").GetComponent<Image>();
         var description = surface.transform.Find("Description").GetComponent<TextMeshProUGUI>();
-        var (normal, highlight) = (Traverse.Create(card).Field("spriteCardDefault").GetValue<Sprite>(), Traverse.Create(card).Field("spriteCardHighlight").GetValue<Sprite>());
+        var (normal, highlight) = Sprites(card);
         surface.type = Image.Type.Sliced;
         surface.pixelsPerUnitMultiplier = 2;
         banner.color = new(.5f, .5f, .5f);
@@ -69,7 +72,7 @@ public class ShopTests {
         var merchant = Forge(Cursed(Catalog.Plate), Gold30);
         var card = merchant.transform.Find("Panel/Cards/Card Item").GetComponent<UICardItem>();
         var surface = card.transform.Find("Card").GetComponent<Image>();
-        var (normal, highlight) = (Traverse.Create(card).Field("spriteCardDefault").GetValue<Sprite>(), Traverse.Create(card).Field("spriteCardHighlight").GetValue<Sprite>());
+        var (normal, highlight) = Sprites(card);
         var button = merchant.transform.Find("Panel/BuyButtons/Buy").gameObject;
         var edge = button.transform.Find("Cursed Equipment Buy Edge").gameObject;
         var pointer = new PointerEventData();
