@@ -293,7 +293,7 @@ internal static class Chalice
 
     internal static bool CanDelay(UnitHealth health, Heal heal) => heal.healAmount > 0f &&
         heal.healType is HealType.Health or HealType.PercentageMax && health.IsAlive() && health.GetHitpoints() > 0f &&
-        Catalog.Wears(health.GetEntity(), "CALSATRO_CE_BitterChalice");
+        Catalog.Wears(health.GetEntity(), Catalog.Cup);
 
     internal static void Enqueue(UnitHealth health, Heal heal, float now)
     {
@@ -344,7 +344,7 @@ internal static class Chalice
     {
         List<string> items = __instance.GetItems();
         // Runs before removal and cancels only when the removed slot holds the last chalice.
-        if (items[index] == "CALSATRO_CE_BitterChalice" && items.IndexOf("CALSATRO_CE_BitterChalice") == items.LastIndexOf("CALSATRO_CE_BitterChalice")) Cancel(__instance.GetHealth());
+        if (items[index] == Catalog.Cup && items.IndexOf(Catalog.Cup) == items.LastIndexOf(Catalog.Cup)) Cancel(__instance.GetHealth());
     }
 
     [HarmonyPatch(typeof(Entity), nameof(Entity.SetItems))]
@@ -352,7 +352,7 @@ internal static class Chalice
     private static void Replace(Entity __instance, List<string> items)
     {
         // A null list counts as having no chalice.
-        if (Queue.Count > 0 && items?.Contains("CALSATRO_CE_BitterChalice") != true) Cancel(__instance.GetHealth());
+        if (Queue.Count > 0 && items?.Contains(Catalog.Cup) != true) Cancel(__instance.GetHealth());
     }
 
     private static void Cancel(IHealth? health)
@@ -412,7 +412,7 @@ internal static class Mirror
 
         // Example: 20 becomes 40 on the first hit, 15 after; Arsenal.ScaleHit still applies either
         // way.
-        float amount = Catalog.Wears(attacker, "CALSATRO_CE_CrackedDuelistsMirror") ? takeDamage * (first ? 2f : 0.75f) : takeDamage;
+        float amount = Catalog.Wears(attacker, Catalog.Mirror) ? takeDamage * (first ? 2f : 0.75f) : takeDamage;
         return Arsenal.ScaleHit(monster, attacker, dmg.isStatus, amount);
     }
 }
@@ -494,7 +494,7 @@ internal static class Spellglass
 
     internal static List<CombatEffect>? ForCircle(ProjectileBase projectile, List<CombatEffect>? overrides)
     {
-        if (!Catalog.Wears(projectile.GetOriginEntity(), "CALSATRO_CE_CrackedSpellglass")) return null;
+        if (!Catalog.Wears(projectile.GetOriginEntity(), Catalog.Glass)) return null;
         // Non-empty overrides take precedence.
         return WrapDamage(overrides is { Count: > 0 } ? overrides : projectile.combatEffects);
     }
