@@ -519,12 +519,12 @@ internal static class Spellglass
     /// <summary>
     /// Example: 2.5 becomes 3.5.
     /// </summary>
-    internal static float Radius(float radius, List<CombatEffect>? @scoped) =>
-        @scoped == null ? radius : radius * 1.4f;
+    internal static float Radius(float radius, List<CombatEffect>? scoped) =>
+        scoped == null ? radius : radius * 1.4f;
 
     private static void CircleHit(ProjectileBase projectile, Entity target, List<CombatEffect> effects,
-        bool setTarget, List<CombatEffect>? @scoped) =>
-        projectile.Hit(target, @scoped ?? effects, setTarget);
+        bool setTarget, List<CombatEffect>? scoped) =>
+        projectile.Hit(target, scoped ?? effects, setTarget);
 }
 
 [HarmonyPatch]
