@@ -87,9 +87,9 @@ internal static class CardFrame {
     /// Hover and selection can replace the card sprite. NativeSprite follows it so Reset restores
     /// the latest one.
     /// </summary>
-    static void Change(UICardItem __instance, Image ___card) {
-        if (trims.TryGetValue(__instance, out var trim) && trim.Clip.gameObject.activeSelf) {
-            trim.NativeSprite = ___card.sprite; RenderFocus(trim);
+    static void Change(UICardItem card, Image surface) {
+        if (trims.TryGetValue(card, out var trim) && trim.Clip.gameObject.activeSelf) {
+            trim.NativeSprite = surface.sprite; RenderFocus(trim);
         }
     }
     /// <summary>
