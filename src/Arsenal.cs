@@ -120,18 +120,18 @@ internal static class Arsenal {
     static void Emberwake(Health __instance, Damage dmg, float __result) {
         if (__instance is not MonsterBaseHealth target || __result <= 0 || !target.IsAlive() || dmg.isStatus
             || dmg.origin is not UnitBase wearer || !Catalog.Wears(wearer, Catalog.Blade)) return;
-        var origin = wearer.GetHealth();
-        if (origin == null || !origin.IsAlive() || origin.GetHitpoints() <= 0) return;
+        var health = wearer.GetHealth();
+        if (health == null || !health.IsAlive() || health.GetHitpoints() <= 0) return;
         var state = wearers.GetOrCreateValue(wearer);
         // Only landed, non-status hits on a monster still alive count; every 4th one resets the
         // counter and applies Burn.
         if (++state.EmberHits != 4) return;
         state.EmberHits = 0;
-        float hp = origin.GetHitpoints();
+        float hp = health.GetHitpoints();
         // The cost never takes hp below 1. At 1 hp it is skipped, but Burn still applies.
         if (hp > 1) {
-            origin.SetHitPoints(Math.Max(1, hp - origin.GetMaxHealth() * .05f));
-            origin.SetCurrentHealth(); UnitManager.Instance?.UnitChange(wearer);
+            health.SetHitPoints(Math.Max(1, hp - health.GetMaxHealth() * .05f));
+            health.SetCurrentHealth(); UnitManager.Instance?.UnitChange(wearer);
         }
         target.GetEntity().GetStatusManager().AddStatus(BurnAsset(), 1, 1, wearer.GetIdentifier(), wearer);
     }

@@ -58,12 +58,12 @@ internal static class Catalog {
         var identifiers = __instance.GetAllItemIdentifiers();
         foreach (var entry in Cards) {
             if (items.ContainsKey(entry.Key)) continue;
-            var game = new GameObject(entry.Key);
+            var holder = new GameObject(entry.Key);
             // Deactivated before AddComponent, so Item's Awake does not run while its fields are
             // still empty.
-            game.SetActive(false);
-            game.transform.SetParent(__instance.transform, false);
-            var item = game.AddComponent<Item>();
+            holder.SetActive(false);
+            holder.transform.SetParent(__instance.transform, false);
+            var item = holder.AddComponent<Item>();
             var traverse = Traverse.Create(item);
             traverse.Field("identifier").SetValue(entry.Key);
             // Item icons use 16 pixels per unit; frame art uses the default 32.

@@ -71,9 +71,9 @@ internal sealed class ShopFocus : MonoBehaviour
         // and re-enabled so it tries again.
         if (costs == null || costs.Length == 0 || !Catalog.IsCursed(item)) return;
 
-        ShopFocus owner = __instance.GetComponent<ShopFocus>() ?? __instance.gameObject.AddComponent<ShopFocus>();
-        owner.purchases = __instance.transform.Find("Panel/BuyButtons");
-        owner.enabled = true;
+        ShopFocus focus = __instance.GetComponent<ShopFocus>() ?? __instance.gameObject.AddComponent<ShopFocus>();
+        focus.purchases = __instance.transform.Find("Panel/BuyButtons");
+        focus.enabled = true;
     }
 
     private void LateUpdate()
